@@ -60,7 +60,7 @@ namespace RegCompact
 
 			//special case workaround for dynamic volumes. take "\device\harddiskdmvolumes\dyndisk0\blockvolume1\users\joebloggs"
 			// and map it to "\device\harddiskvolume1\users\joebloggs"
-			if( lcPath.Length >= "\\device\\harddiskdmvolumes\\".Length && Path.Length >= "\\device\\harddiskdmvolumes\\".Length)
+			if( lcPath.Length >= "\\device\\harddiskdmvolumes\\".Length)
 			{
 				if(lcPath.Substring(0,"\\device\\harddiskdmvolumes\\".Length) == "\\device\\harddiskdmvolumes\\")
 				{
@@ -81,7 +81,8 @@ namespace RegCompact
 								// the length of "volume". Any parse failure falls through to "".
 								int InputDiskBlock = Int32.Parse(InputVolume.Substring(11, InputVolume.Length - 11));
 					
-								string MappedVolume = Path.Split(Tokens)[4].ToLower();//making an assumption abut teh path structure here
+								// The drive's device is "\device\harddiskvolume1", or on a dynamic disk ends in "\volume1".
+								string MappedVolume = Path.Substring(Path.LastIndexOfAny(Tokens) + 1).Replace("harddiskvolume", "volume");
 								if(MappedVolume.Substring(0, 6) == "volume")
 								{
 									int MappedDiskBlock= Int32.Parse(MappedVolume.Substring(6, MappedVolume.Length - 6));
