@@ -85,10 +85,11 @@ namespace RegCompact
 
                 Ret = RegSaveKeyA(NewKey,TempPath,0);
 
-                if (Ret == 0)
+                if (Ret != 0)
                 {
-                    Written = true;
+                    throw new Exception( new System.ComponentModel.Win32Exception(Ret).Message );
                 }
+                Written = true;
 
                 NewLength = new FileInfo(TempPath).Length;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using Xunit;
 
@@ -31,6 +32,7 @@ namespace RegCompact.Tests
 			DeviceFileMapperDevice volume1 = new DeviceFileMapperDevice("C:", "\\Device\\HarddiskVolume1\0\0  ");
 			Assert.Equal("C:\\Windows\\System32\\config\\SAM", volume1.MapPath("\\DEVICE\\harddiskvolume1\\Windows\\System32\\config\\SAM"));
 			Assert.Equal("", volume1.MapPath("\\Device\\HarddiskVolume10\\x"));
+			Assert.Equal("C:\\Users\\Joe\\NTUSER.DAT", volume1.MapPath("\\Device\\HarddiskDmVolumes\\DynDisk0\\BlockVolume1\\Users\\Joe\\NTUSER.DAT"));
 
 			DeviceFileMapperDevice dynamic = new DeviceFileMapperDevice("E:", "\\Device\\HarddiskDmVolumes\\DynDisk0\\Volume1");
 			Assert.Equal("E:\\Users\\Joe\\NTUSER.DAT", dynamic.MapPath("\\Device\\HarddiskDmVolumes\\DynDisk0\\BlockVolume1\\Users\\Joe\\NTUSER.DAT"));
@@ -55,6 +57,12 @@ namespace RegCompact.Tests
 
 			system.Delete();
 			Assert.False(File.Exists(system.Path + ".rctemp"));
+
+			// A save that fails shows its own error.
+			File.Move(system.Path, system.Path + ".aside");
+			Exception failed = Record.Exception(() => system.Rewrite());
+			File.Move(system.Path + ".aside", system.Path);
+			Assert.Equal(new Win32Exception(2).Message, failed.Message);
 		}
 
 		[Fact]
