@@ -201,12 +201,14 @@ namespace RegCompact {
             StringBuilder name = new StringBuilder();
             StringBuilder referencedDomainName = new StringBuilder();
 
-            // The fallback parser runs only if this call throws. A false return leaves pSid
-            // unchanged.
+            // The fallback parser runs if this call throws or returns false.
             try
             { 
                 // Convert The SID String To A 'SID' Value
-                ConvertStringSidToSid( sidString, ref pSid );
+                if ( !ConvertStringSidToSid( sidString, ref pSid ) )
+                {
+                    throw new Exception( "ConvertStringSidToSid() Failed" );
+                }
             }
             catch( Exception )
             {
