@@ -26,7 +26,7 @@ namespace RegCompact
 
 			try
 			{
-				HiveKey = Registry.LocalMachine.OpenSubKey("SYSTEM").OpenSubKey("CurrentControlSet").OpenSubKey("Control").OpenSubKey("hivelist");
+				HiveKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\hivelist");
 
 				string[] ValueNames = HiveKey.GetValueNames();
 
@@ -51,6 +51,7 @@ namespace RegCompact
                     }		
 					// else Skip			
 				}
+				HiveKey.Close();
 			}
 			catch( Exception err )
 			{
