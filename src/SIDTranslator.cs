@@ -191,7 +191,7 @@ namespace RegCompact {
         }
 
         /// <summary>
-        /// Returns the account as two parts joined by a backslash, or "Logon SID" when no SID
+        /// Returns the account as "domain\name", or "Logon SID" when no SID
         /// pointer is obtained. Any lookup error other than ERROR_NONE_MAPPED is thrown.
         /// </summary>
         public static string GetName(string sidString)
@@ -224,15 +224,15 @@ namespace RegCompact {
 
             // The first call passes empty buffers and zero counts so the API writes back the sizes
             // it needs. Its result is not used.
-            bool success = LookupAccountSid( null, pSid, referencedDomainName, 
-                ref cchReferencedDomainName, name, ref cchName, out peUse );  
+            bool success = LookupAccountSid( null, pSid, name, 
+                ref cchName, referencedDomainName, ref cchReferencedDomainName, out peUse );  
       
             // The buffers are sized from the counts returned by the first call, then the lookup is
             // repeated.
             name = new StringBuilder( cchName );
             referencedDomainName = new StringBuilder( cchReferencedDomainName );
-            success = LookupAccountSid( null, pSid, referencedDomainName, 
-                ref cchReferencedDomainName, name, ref cchName, out peUse );  
+            success = LookupAccountSid( null, pSid, name, 
+                ref cchName, referencedDomainName, ref cchReferencedDomainName, out peUse );  
             if (success == false)
             {
                 int lastError = Marshal.GetLastWin32Error();
@@ -247,7 +247,7 @@ namespace RegCompact {
 
             Marshal.FreeHGlobal( pSid );
 
-            return name + "\\" + referencedDomainName;
+            return referencedDomainName + "\\" + name;
         }
     }
 }
