@@ -60,7 +60,7 @@ namespace RegCompact
 			{
 				KeyPath = Name.Substring("\\REGISTRY\\USER\\".Length,Name.Length - "\\REGISTRY\\USER\\".Length);
 
-				ret = RegOpenKeyA(0x80000003, KeyPath, ref NewKey); 
+				ret = RegOpenKeyA(Permissions.HKEY_USERS, KeyPath, ref NewKey); 
 				return NewKey;
 			}
 

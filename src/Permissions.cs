@@ -13,7 +13,7 @@ namespace RegCompact
         public const int TOKEN_QUERY = 8;
         public const int SE_PRIVILEGE_ENABLED = 2;
         /// <summary>
-        /// Predefined HKEY_USERS handle value, for use with RegLoadKey and RegUnLoadKey.
+        /// Predefined HKEY_USERS handle value.
         /// </summary>
         public const uint HKEY_USERS = 0x80000003;
 
