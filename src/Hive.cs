@@ -44,7 +44,6 @@ namespace RegCompact
 		/// </summary>
 		private int OpenRegistryKey()
 		{
-			int ret = 0;
 			string KeyPath;
 			int NewKey = 0;
 
@@ -52,7 +51,7 @@ namespace RegCompact
 			{
 				KeyPath = Name.Substring("\\REGISTRY\\MACHINE\\".Length,Name.Length - "\\REGISTRY\\MACHINE\\".Length);
 
-                ret = RegOpenKeyA(0x80000002, KeyPath, ref NewKey); 
+                RegOpenKeyA(0x80000002, KeyPath, ref NewKey); 
 				return NewKey;
 			}
             
@@ -60,7 +59,7 @@ namespace RegCompact
 			{
 				KeyPath = Name.Substring("\\REGISTRY\\USER\\".Length,Name.Length - "\\REGISTRY\\USER\\".Length);
 
-				ret = RegOpenKeyA(Permissions.HKEY_USERS, KeyPath, ref NewKey); 
+				RegOpenKeyA(Permissions.HKEY_USERS, KeyPath, ref NewKey); 
 				return NewKey;
 			}
 
@@ -203,8 +202,7 @@ namespace RegCompact
 
                 Path = Mapper.MapPath(Path);
 
-		        FileInfo Info = new FileInfo(Path);
-		        OriginalLength = Info.Length;		
+		        OriginalLength = new FileInfo(Path).Length;
 			}
 			catch(Exception err )
 			{

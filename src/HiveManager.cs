@@ -36,13 +36,11 @@ namespace RegCompact
 
                     if ( Value.Length > 0 )
                     {
-                        Hive Key;
                         // A hive that fails has already shown its own message, so it is dropped
                         // and the scan continues.
                         try
                         {
-                            Key = new Hive(ValueNames[i],Value,Mapper);
-                            Hives.Add(Key);
+                            Hives.Add(new Hive(ValueNames[i],Value,Mapper));
                         }
                         catch (Exception)
                         {

@@ -67,8 +67,8 @@ namespace RegCompact
 
 			for (int i = 0; i < Manager.Hives.Count; i++)
 			{
-				Hive Key = Manager.Hives[i];
-				HiveList.Items.Add(new ListViewItem(new string[] { Key.Name, Key.UserName, Key.Path, Key.OriginalLength.ToString(), "" }));
+				Hive LoadedHive = Manager.Hives[i];
+				HiveList.Items.Add(new ListViewItem(new string[] { LoadedHive.Name, LoadedHive.UserName, LoadedHive.Path, LoadedHive.OriginalLength.ToString(), "" }));
 			}
 		}
 

@@ -77,7 +77,6 @@ namespace RegCompact
         static void SetPrivilege(string privilege)
         {
             int tokenHandle=0;
-            int err;
             int ret;
             TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES();
             LUID Luid = new LUID();
