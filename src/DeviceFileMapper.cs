@@ -64,46 +64,43 @@ namespace RegCompact
 			{
 				if(lcPath.Substring(0,"\\device\\harddiskdmvolumes\\".Length) == "\\device\\harddiskdmvolumes\\")
 				{
-					if(lcPath.Substring(0,"\\device\\harddiskdmvolumes\\".Length) == "\\device\\harddiskdmvolumes\\")
-					{
-						
-						try
-						{
-							char[] Tokens = {'\\','/'};
-							// Splitting "\device\harddiskdmvolumes\dyndisk0\blockvolume1\..."
-							// gives "", "device", "harddiskdmvolumes", "dyndisk0", "blockvolume1",
-							// so index 4 is the block volume and index 5 onward is the rest of the
-							// path.
-							string InputVolume = lcPath.Split(Tokens)[4];  //making an assumption about the path structure here
-							if(InputVolume.Substring(0, 11) == "blockvolume")
-							{
-								// 11 is the length of "blockvolume", and 6 on the mapped side is
-								// the length of "volume". Any parse failure falls through to "".
-								int InputDiskBlock = Int32.Parse(InputVolume.Substring(11, InputVolume.Length - 11));
 					
-								// The drive's device is "\device\harddiskvolume1", or on a dynamic disk ends in "\volume1".
-								string MappedVolume = Path.Substring(Path.LastIndexOfAny(Tokens) + 1).Replace("harddiskvolume", "volume");
-								if(MappedVolume.Substring(0, 6) == "volume")
-								{
-									int MappedDiskBlock= Int32.Parse(MappedVolume.Substring(6, MappedVolume.Length - 6));
+					try
+					{
+						char[] Tokens = {'\\','/'};
+						// Splitting "\device\harddiskdmvolumes\dyndisk0\blockvolume1\..."
+						// gives "", "device", "harddiskdmvolumes", "dyndisk0", "blockvolume1",
+						// so index 4 is the block volume and index 5 onward is the rest of the
+						// path.
+						string InputVolume = lcPath.Split(Tokens)[4];  //making an assumption about the path structure here
+						if(InputVolume.Substring(0, 11) == "blockvolume")
+						{
+							// 11 is the length of "blockvolume", and 6 on the mapped side is
+							// the length of "volume". Any parse failure falls through to "".
+							int InputDiskBlock = Int32.Parse(InputVolume.Substring(11, InputVolume.Length - 11));
+				
+							// The drive's device is "\device\harddiskvolume1", or on a dynamic disk ends in "\volume1".
+							string MappedVolume = Path.Substring(Path.LastIndexOfAny(Tokens) + 1).Replace("harddiskvolume", "volume");
+							if(MappedVolume.Substring(0, 6) == "volume")
+							{
+								int MappedDiskBlock= Int32.Parse(MappedVolume.Substring(6, MappedVolume.Length - 6));
 
-									
-									if(InputDiskBlock == MappedDiskBlock)
-									{
-										string[] Components = path.Split(Tokens);
-										string MappedPath = Name;  //returns the drive letter
-										for(int i=5; i < Components.Length; i++)  //making an assumption about the path structure here
-											{
-												MappedPath += "\\" + Components[i]; 
-											}
-										return MappedPath;
-									}
+								
+								if(InputDiskBlock == MappedDiskBlock)
+								{
+									string[] Components = path.Split(Tokens);
+									string MappedPath = Name;  //returns the drive letter
+									for(int i=5; i < Components.Length; i++)  //making an assumption about the path structure here
+										{
+											MappedPath += "\\" + Components[i]; 
+										}
+									return MappedPath;
 								}
 							}
 						}
-						catch(Exception)
-						{
-						}
+					}
+					catch(Exception)
+					{
 					}
 
 				}
