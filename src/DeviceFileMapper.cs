@@ -24,7 +24,7 @@ namespace RegCompact
             for( int i = 0 ; i < Path.Length ; i++ )
             {
                 // The device path ends at the first \0. Everything from there on is cut off.
-                if ( Path.Substring(i,1)[0] == '\0' )
+                if ( Path[i] == '\0' )
                 {
                     if ( i > 0 )
                     {
@@ -156,7 +156,7 @@ namespace RegCompact
             // Bit i of the mask stands for drive letter 'A' + i, e.g. mask 0x4 gives "C:".
             for(int i = 0;i < 32; i++)
             {
-                uint x = ((uint)(1)) << i;
+                uint x = 1u << i;
 
                 if ((mask & x) != 0)
                 {

@@ -53,7 +53,7 @@ namespace RegCompact
         public static extern int AdjustTokenPrivileges(int tokenhandle,
             int disableprivs, [ MarshalAs(UnmanagedType.Struct) ] 
             ref TOKEN_PRIVILEGES Newstate, 
-            int bufferlength, int PreivousState, int Returnlength);
+            int bufferlength, int PreviousState, int Returnlength);
 
         [ DllImport( "advapi32.dll",
              CharSet=CharSet.Auto,
